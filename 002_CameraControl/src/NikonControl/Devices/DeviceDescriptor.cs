@@ -1,0 +1,10 @@
+namespace NikonControl.Devices
+{
+    /// <summary>
+    /// Identifies the physical device a camera class is initialised with.
+    /// </summary>
+    public class DeviceDescriptor
+    {
+        public string WpdId { get; set; }
+    }
+}
