@@ -27,5 +27,6 @@ namespace NikonControl.Devices.Classes
     /// </summary>
     public class DisconnectCameraEventArgs : EventArgs
     {
+        public PortableDeviceLib.StillImageDevice StillImageDevice { get; set; }
     }
 }

@@ -791,9 +791,9 @@ namespace NikonControl.Devices.Sony
             if (data.ImageData != null)
             {
                 // The first four bytes are read little-endian as the offset where the image
-                // starts. For example, bytes 08 00 00 00 give an ImagePosition of 8.
+                // starts. For example, bytes 08 00 00 00 give an ImageDataPosition of 8.
                 var startPoint = data.ImageData[0] | (data.ImageData[1] << 8) | (data.ImageData[2] << 16) | (data.ImageData[3] << 24);
-                data.ImagePosition = startPoint;
+                data.ImageDataPosition = startPoint;
                 return data;
 
             }
