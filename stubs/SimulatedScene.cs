@@ -29,8 +29,9 @@ namespace Stubs
         }
 
         /// <summary>
-        /// The figure is a third of the frame wide, centred vertically, and its left edge moves
-        /// by width/40 per frame across the middle half of the frame.
+        /// The figure is a third of the frame wide and half of it high, centred vertically; its
+        /// left edge moves by width/80 per frame between width/8 and about width/4, so it stays
+        /// left of the middle.
         /// </summary>
         public static Bitmap Draw(int n, int width, int height)
         {
@@ -40,7 +41,7 @@ namespace Stubs
             {
                 g.Clear(Backdrop);
                 int figureWidth = width / 3;
-                int left = width / 4 + (n % 10) * width / 40;
+                int left = width / 8 + (n % 10) * width / 80;
                 g.FillRectangle(brush, left, height / 4, figureWidth, height / 2);
             }
             return bitmap;

@@ -4,8 +4,8 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Threading;
 using System.Windows.Forms;
-using CameraControl.Devices;
-using CameraControl.Devices.Classes;
+using NikonControl.Devices;
+using NikonControl.Devices.Classes;
 
 namespace CameraControl.Devices.Example
 {
