@@ -6,5 +6,6 @@ namespace NikonControl.Devices
     public class DeviceDescriptor
     {
         public string WpdId { get; set; }
+        public global::Canon.Eos.Framework.EosCamera EosCamera { get; set; }
     }
 }

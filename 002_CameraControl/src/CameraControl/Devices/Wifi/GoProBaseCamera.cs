@@ -2,6 +2,7 @@
 
 using System.Net.Http;
 using System.Net.NetworkInformation;
+using CameraControl.Devices.Classes;
 using NikonControl.Devices;
 using Newtonsoft.Json;
 

@@ -28,5 +28,6 @@ namespace NikonControl.Devices.Classes
     public class DisconnectCameraEventArgs : EventArgs
     {
         public PortableDeviceLib.StillImageDevice StillImageDevice { get; set; }
+        public global::Canon.Eos.Framework.EosCamera EosCameraDevice { get; set; }
     }
 }
