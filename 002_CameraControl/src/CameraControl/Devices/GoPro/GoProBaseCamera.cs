@@ -11,7 +11,6 @@ using dslrBooth.Core.Classes;
 using NikonControl.Devices;
 using Newtonsoft.Json.Linq;
 using NikonControl.Devices.Classes;
-using Util;
 
 namespace CameraControl.Devices.GoPro
 {
@@ -116,7 +115,7 @@ namespace CameraControl.Devices.GoPro
                 var cancelTokenSource = new CancellationTokenSource();
                 // The token and the client timeout share one limit, so the request is abandoned at
                 // timeoutMs either way.
-                cancelTokenSource.CancelAfter(TimeSpan.FromMilliseconds(timeoutMs, 0));
+                cancelTokenSource.CancelAfter(TimeSpan.FromMilliseconds(timeoutMs));
 
                 var endpointUri = $"{_baseUri}{endpoint}";
                 var response = await client.GetAsync(endpointUri, cancelTokenSource.Token);
