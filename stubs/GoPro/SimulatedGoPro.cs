@@ -29,7 +29,9 @@ namespace Stubs
         public string Address => "127.0.0.1:" + Port;
         public string ModelName { get; set; }
         public string FirmwareVersion { get; set; }
-        public string SerialNumber { get; set; } = "C3501324500456";
+        private static int _made;
+
+        public string SerialNumber { get; } = "C35013245" + Interlocked.Increment(ref _made).ToString("00000");
         public string AccessPointName { get; set; } = "GP24500456";
         public string Name { get; set; } = "HERO11 Black";
         public int Battery { get; set; } = 87;
@@ -46,6 +48,119 @@ namespace Stubs
         public bool IsAccessPointEnabled { get; set; }
         public bool IsRecording => _recording;
         public bool IsBusy => StayBusy || _recording || DateTime.Now < _busyUntil;
+        /// <summary>Stand-in call: the camera takes access-point control without answering it.</summary>
+        public bool IgnoreAccessPointControl { get; set; }
+        /// <summary>The id its Bluetooth LE device is found under.</summary>
+        public string BluetoothId => "BluetoothLE#BluetoothLE00:00:00:00:00:00-" + SerialNumber;
+        /// <summary>Set by the Bluetooth stand-in: called with the characteristic and a packet to notify.</summary>
+        internal Action<Guid, byte[]> Notify { get; set; }
+        /// <summary>Set by the Bluetooth stand-in: drops the Bluetooth LE link.</summary>
+        internal Action LinkLost { get; set; }
+
+        private static readonly Dictionary<string, SimulatedGoPro> Advertised = new Dictionary<string, SimulatedGoPro>();
+
+        /// <summary>The camera advertising the Bluetooth id, or null.</summary>
+        public static SimulatedGoPro Find(string bluetoothId)
+        {
+            lock (Advertised)
+                return Advertised.TryGetValue(bluetoothId, out var gopro) ? gopro : null;
+        }
+
+        public static Guid Characteristic(int shortId)
+        {
+            return new Guid($"b5f9{shortId:x4}-aa8d-11e3-9046-0002a5d5c51b");
+        }
+
+        /// <summary>Stand-in call: the Bluetooth LE link is lost.</summary>
+        public void DropBluetoothLink()
+        {
+            LinkLost?.Invoke();
+        }
+
+        /// <summary>
+        /// One Open GoPro message written over Bluetooth LE, [length, id, (length, value)...]:
+        /// commands on 0072, settings on 0074, queries on 0076. The answer, [length, id, status,
+        /// ...], goes back on the characteristic after it, split into packets of 20 bytes.
+        /// </summary>
+        internal void Write(Guid characteristic, byte[] message)
+        {
+            byte id = message[1];
+            var parameters = new List<byte[]>();
+            for (int i = 2; i < message.Length; i += 1 + message[i])
+                parameters.Add(message.Skip(i + 1).Take(message[i]).ToArray());
+            if (characteristic == Characteristic(0x72))
+            {
+                Record($"BLE command 0x{id:X2} " + string.Join(" ", parameters.Select(p => BitConverter.ToString(p))));
+                byte[] answer = { id, 0 };
+                switch (id)
+                {
+                    case 0x01:
+                        Shutter(parameters[0][0] == 1);
+                        break;
+                    case 0x17:
+                        IsAccessPointEnabled = parameters[0][0] == 1;
+                        if (IgnoreAccessPointControl)
+                            return;
+                        break;
+                    case 0x3C:
+                        answer = HardwareInfo();
+                        break;
+                    case 0x3E:
+                        LoadPresetGroup(parameters[0][0] << 8 | parameters[0][1]);
+                        break;
+                }
+                Send(Characteristic(0x73), answer);
+            }
+            else if (characteristic == Characteristic(0x74))
+            {
+                Record($"BLE setting {id}={parameters[0][0]}");
+                SetSetting(id, parameters[0][0]);
+                Send(Characteristic(0x75), new byte[] { id, 0 });
+            }
+            else if (characteristic == Characteristic(0x76))
+            {
+                var settings = message.Skip(2).ToArray();
+                Record($"BLE query 0x{id:X2} " + string.Join(" ", settings));
+                var answer = new List<byte> { id, 0 };
+                lock (_lock)
+                    foreach (byte setting in settings.Where(setting => Settings.ContainsKey(setting)))
+                        answer.AddRange(new[] { setting, (byte)1, (byte)Settings[setting] });
+                Send(Characteristic(0x77), answer.ToArray());
+            }
+        }
+
+        /// <summary>Model number, model name, board type, firmware, serial number, AP name, AP MAC, each length-prefixed.</summary>
+        private byte[] HardwareInfo()
+        {
+            var answer = new List<byte> { 0x3C, 0, 4, 0, 0, 0, (byte)int.Parse(new string(ModelName.Where(char.IsDigit).ToArray())) };
+            foreach (string field in new[] { ModelName, "0x05", FirmwareVersion, SerialNumber, AccessPointName, "2674f7f65f78" })
+            {
+                answer.Add((byte)field.Length);
+                answer.AddRange(Encoding.ASCII.GetBytes(field));
+            }
+            return answer.ToArray();
+        }
+
+        /// <summary>
+        /// The first packet has a 5-bit length header below 32 bytes, else a 13-bit one;
+        /// continuation packets start with 0x80 and a 4-bit counter.
+        /// </summary>
+        private void Send(Guid characteristic, byte[] message)
+        {
+            var first = message.Length < 32
+                ? new List<byte> { (byte)message.Length }
+                : new List<byte> { (byte)(0x20 | message.Length >> 8), (byte)message.Length };
+            int taken = Math.Min(20 - first.Count, message.Length);
+            first.AddRange(message.Take(taken));
+            Notify?.Invoke(characteristic, first.ToArray());
+            for (int counter = 0; taken < message.Length; counter++)
+            {
+                var packet = new List<byte> { (byte)(0x80 | counter & 0x0F) };
+                packet.AddRange(message.Skip(taken).Take(19));
+                taken += 19;
+                Notify?.Invoke(characteristic, packet.ToArray());
+            }
+        }
 
         public SimulatedGoPro(string modelName = "HERO11 Black", string firmwareVersion = "H22.01.02.10.00")
         {
@@ -58,6 +173,8 @@ namespace Stubs
             _listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
             _listener.Start();
             Task.Run(Serve);
+            lock (Advertised)
+                Advertised[BluetoothId] = this;
         }
 
         public void Record(string what)
@@ -210,6 +327,8 @@ namespace Stubs
 
         public void Dispose()
         {
+            lock (Advertised)
+                Advertised.Remove(BluetoothId);
             _listener.Close();
         }
     }

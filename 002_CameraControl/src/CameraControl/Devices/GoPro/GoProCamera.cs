@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.NetworkInformation;
+using Helpers.Classes;
 using static CameraControl.Devices.GoPro.GoProBluetoothDeviceHelper;
 
 namespace CameraControl.Devices.GoPro;
@@ -17,7 +18,7 @@ public class GoProCamera : GoProBaseCamera {
     public GoProBluetoothDeviceHelper GoProBluetoothDeviceHelper => _goProBluetoothDeviceHelper;
 
     public GoProCamera(GoProBluetoothDeviceHelper goProBluetoothDeviceHelper) {
-        _cameraIPAddress = "10.5.5.9";
+        _cameraIPAddress = AppSettings.Instance.GoProIpAddress;
         _goProBluetoothDeviceHelper = goProBluetoothDeviceHelper;
 
         Log.Info("GoPro ModelName: " + goProBluetoothDeviceHelper.ModelName);
