@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+
 namespace Helpers.Classes
 {
     /// <summary>
@@ -9,5 +12,11 @@ namespace Helpers.Classes
 
         /// <summary>Address of a GoPro's HTTP API on its own Wi-Fi access point.</summary>
         public string GoProIpAddress { get; set; } = "10.5.5.9";
+
+        /// <summary>Folder where pictures and recordings are kept.</summary>
+        public string ImagesPath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "CameraControl");
+
+        /// <summary>Id of the recording source recorded with webcam movies, or AudioInputDevice.NoAudioId.</summary>
+        public string SelectedWebcamAudioInputId { get; set; } = AudioInputDevice.NoAudioId;
     }
 }

@@ -1,0 +1,13 @@
+using System.IO;
+
+namespace Helpers.Classes
+{
+    public static class AppDirectories
+    {
+        /// <summary>The program's folder for files still being written; made when first asked for.</summary>
+        public static string Temp
+        {
+            get { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "CameraControl")).FullName; }
+        }
+    }
+}
