@@ -3,7 +3,6 @@ using System.Collections.Specialized;
 using System.Configuration;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Windows.Forms;
 using log4net.Config;
 using NikonControl.Devices;
 using NikonControl.Devices.Sony;
