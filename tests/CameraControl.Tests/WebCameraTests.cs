@@ -160,7 +160,8 @@ namespace CameraControl.Tests
         public void RecorderOnlyTakesItsFramesAndSizeFromTheProcessedBuffer()
         {
             var recorder = new WebCamera(null, 30);
-            using (var picture = new Bitmap(320, 200))
+            // big enough that decoding it takes longer than a frame interval
+            using (var picture = new Bitmap(2400, 1600))
             using (var stream = new MemoryStream())
             {
                 using (var g = Graphics.FromImage(picture))
@@ -169,13 +170,13 @@ namespace CameraControl.Tests
                 recorder.ProcessedBitmapFromDslrBufferForVideoFrame = stream.ToArray();
             }
 
-            var probe = Probe(Record(recorder, 2000));
+            var probe = Probe(Record(recorder, 3000));
 
-            Assert.Contains("width=320", probe);
-            Assert.Contains("height=200", probe);
+            Assert.Contains("width=2400", probe);
+            Assert.Contains("height=1600", probe);
             Assert.DoesNotContain("codec_type=audio", probe);
             // frames missed by the capture loop are filled with repeats, so the movie lasts as long as the recording
-            Assert.InRange(Duration(probe), 1.3, 2.8);
+            Assert.InRange(Duration(probe), 2.7, 3.3);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 
 namespace Helpers.Classes
@@ -8,6 +9,12 @@ namespace Helpers.Classes
         public static string Temp
         {
             get { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "CameraControl")).FullName; }
+        }
+
+        /// <summary>The default folder for pictures and recordings, under My Pictures; made when first asked for.</summary>
+        public static string Images
+        {
+            get { return Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "CameraControl")).FullName; }
         }
     }
 }

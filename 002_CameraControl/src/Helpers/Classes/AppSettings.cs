@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-
 namespace Helpers.Classes
 {
     /// <summary>
@@ -13,8 +10,14 @@ namespace Helpers.Classes
         /// <summary>Address of a GoPro's HTTP API on its own Wi-Fi access point.</summary>
         public string GoProIpAddress { get; set; } = "10.5.5.9";
 
-        /// <summary>Folder where pictures and recordings are kept.</summary>
-        public string ImagesPath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "CameraControl");
+        private string _imagesPath;
+
+        /// <summary>Folder where pictures and recordings are kept; by default AppDirectories.Images.</summary>
+        public string ImagesPath
+        {
+            get { return _imagesPath ?? AppDirectories.Images; }
+            set { _imagesPath = value; }
+        }
 
         /// <summary>Id of the recording source recorded with webcam movies, or AudioInputDevice.NoAudioId.</summary>
         public string SelectedWebcamAudioInputId { get; set; } = AudioInputDevice.NoAudioId;

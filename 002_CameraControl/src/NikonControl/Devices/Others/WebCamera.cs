@@ -712,6 +712,7 @@ namespace NikonControl.Devices.Others
             }
             // Set before the event so the first frames produced are queued, not dropped.
             _isRecordingVideo = true;
+            _stopWatchForFramesCapture.Start();
             _continueCapturingFrames.Set();
             _writeTask = Task.Factory.StartNew(WriteEncodedVideo, TaskCreationOptions.LongRunning);
         }
