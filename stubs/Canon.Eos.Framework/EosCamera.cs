@@ -288,13 +288,9 @@ namespace Canon.Eos.Framework.Internal.SDK
         public const long EDS_ERR_DEVICE_BUSY = 0x81;
         public const long EDS_ERR_COMM_DISCONNECTED = 0xC1;
         public const long EDS_ERR_TAKE_PICTURE_AF_NG = 0x8D01;
-        public const long EDS_ERR_TAKE_PICTURE_NO_LENS_NG = 0x8D0B;
-        public const long EDS_ERR_TAKE_PICTURE_LENS_RETRACTED = 0x8D0F;
 
         public struct EdsPropertyDesc
         {
-            public int Form;
-            public int Access;
             public int NumElements;
             public int[] PropDesc;
         }

@@ -15,7 +15,7 @@ namespace NikonControl.Devices
     /// </summary>
     public class BaseMTPCamera : BaseCameraDevice
     {
-        protected const uint PTP_RC_OK = 0x2001;
+        protected internal const uint PTP_RC_OK = 0x2001;
         protected const uint PTP_RC_DeviceBusy = 0x2019;
         protected const uint PTP_OC_GetObjectHandles = 0x1007;
         protected const uint PTP_OC_GetObjectInfo = 0x1008;
@@ -134,7 +134,7 @@ namespace NikonControl.Devices
         public static MTPDataResponse ExecuteReadBigData(this StillImageDevice device, uint code, Action<int, int> progress, uint[] parameters)
         {
             byte[] data = device.ExecuteReadData(code, parameters, progress, out uint responseCode);
-            return responseCode == 0x2001
+            return responseCode == BaseMTPCamera.PTP_RC_OK
                 ? new MTPDataResponse { Data = data }
                 : new MTPDataResponse { ErrorCode = responseCode };
         }

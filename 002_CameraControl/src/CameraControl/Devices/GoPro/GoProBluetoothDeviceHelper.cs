@@ -42,6 +42,7 @@ namespace CameraControl.Devices.GoPro
         private static readonly Guid SettingsResponseUuid = Uuid(0x75);
         private static readonly Guid QueryUuid = Uuid(0x76);
         private static readonly Guid QueryResponseUuid = Uuid(0x77);
+        private static readonly Guid[] ResponseUuids = { CommandResponseUuid, SettingsResponseUuid, QueryResponseUuid };
 
         private readonly Dictionary<Guid, GattCharacteristic> _characteristics = new Dictionary<Guid, GattCharacteristic>();
         private readonly Dictionary<Guid, List<byte>> _incoming = new Dictionary<Guid, List<byte>>();
@@ -87,7 +88,7 @@ namespace CameraControl.Devices.GoPro
                 foreach (var characteristic in characteristics.Characteristics)
                     _characteristics[characteristic.Uuid] = characteristic;
             }
-            foreach (var uuid in new[] { CommandResponseUuid, SettingsResponseUuid, QueryResponseUuid })
+            foreach (var uuid in ResponseUuids)
             {
                 if (!_characteristics.TryGetValue(uuid, out var characteristic))
                     return false;
@@ -283,7 +284,7 @@ namespace CameraControl.Devices.GoPro
         /// <summary>Stops listening and lets the device go.</summary>
         public void Cleanup()
         {
-            foreach (var uuid in new[] { CommandResponseUuid, SettingsResponseUuid, QueryResponseUuid })
+            foreach (var uuid in ResponseUuids)
             {
                 if (_characteristics.TryGetValue(uuid, out var characteristic))
                     characteristic.ValueChanged -= Characteristic_ValueChanged;
