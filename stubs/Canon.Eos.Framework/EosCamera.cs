@@ -90,6 +90,11 @@ namespace Canon.Eos.Framework
         public void SetProperty(uint propertyId, long value)
         {
             Check();
+            if (Body.BusyWrites > 0)
+            {
+                Body.BusyWrites--;
+                throw new EosException(Edsdk.EDS_ERR_DEVICE_BUSY, "The camera is busy.");
+            }
             if (!Body.Properties.ContainsKey(propertyId))
                 throw new EosException(Edsdk.EDS_ERR_PROPERTIES_UNAVAILABLE, "Property 0x" + propertyId.ToString("X") + " is unavailable.");
             if (Body.Allowed.TryGetValue(propertyId, out int[] allowed) && allowed.Length > 0 && !allowed.Contains((int)value))

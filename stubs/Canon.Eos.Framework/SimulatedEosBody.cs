@@ -1,6 +1,7 @@
 // Stand-in: one simulated Canon EOS body behind the EOS framework stand-in: its properties and
 // the values it allows, live view, and stand-in calls for what happens on the body itself (dials,
-// a refused capture, a refused live view, its own live-view stop, the cable pulled).
+// a refused capture, a refused live view, busy property writes, its own live-view stop, the
+// cable pulled).
 using System.Collections.Generic;
 using Canon.Eos.Framework.Internal;
 
@@ -46,6 +47,8 @@ namespace Canon.Eos.Framework
         public long CaptureError { get; set; }
         /// <summary>EDSDK error the body answers a live-view start with; 0 starts it.</summary>
         public long LiveViewError { get; set; }
+        /// <summary>How many property writes the body answers busy before it takes one.</summary>
+        public int BusyWrites { get; set; }
         public bool Unplugged { get; private set; }
 
         /// <summary>Changes a value as the body's dials would, and reports it.</summary>

@@ -1,7 +1,8 @@
 // Stand-in: one simulated GoPro. It serves the camera's HTTP API on 127.0.0.1 and a free port
 // (state, settings, presets, wired USB control, shutter, media list, files under /videos/DCIM/),
 // and takes the same commands over the simulated Bluetooth LE link. A photo shutter adds a JPEG
-// and keeps the camera busy for a moment; a video shutter records until stopped, then adds an MP4.
+// and keeps the camera busy for a moment; a video shutter records until stopped, then stays busy
+// for a second while it writes the MP4, which is listed once written.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -209,8 +210,16 @@ namespace Stubs
                 else if (_recording)
                 {
                     _recording = false;
-                    Add("GX01{0:0000}.MP4", Encoding.ASCII.GetBytes("....ftypmp42 simulated GoPro movie " + DateTime.Now.Ticks));
-                    _busyUntil = DateTime.Now.AddMilliseconds(300);
+                    _busyUntil = DateTime.MaxValue;
+                    // writing the movie takes a second; it is listed once written
+                    Task.Delay(1000).ContinueWith(_ =>
+                    {
+                        lock (_lock)
+                        {
+                            Add("GX01{0:0000}.MP4", Encoding.ASCII.GetBytes("....ftypmp42 simulated GoPro movie " + DateTime.Now.Ticks));
+                            _busyUntil = DateTime.Now;
+                        }
+                    });
                 }
             }
         }

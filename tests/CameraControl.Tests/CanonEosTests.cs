@@ -72,6 +72,9 @@ namespace CameraControl.Tests
             Assert.Equal(0x80, body.Properties[SimulatedEosBody.Tv]);
             Assert.Equal(9, body.Properties[SimulatedEosBody.WhiteBalance]);
             Assert.True(camera.DoesColorTemperatureNeedToBeSet);
+            body.BusyWrites = 2;
+            camera.ShutterSpeed.SetValue(0x70);
+            Assert.Equal(0x70, body.Properties[SimulatedEosBody.Tv]);
 
             body.SetValue(SimulatedEosBody.AeMode, 0x02);
             body.SetValue(SimulatedEosBody.Iso, 0x68);

@@ -108,6 +108,10 @@ namespace CameraControl.Tests
                 camera.TransferFile(url, path);
                 Assert.StartsWith("....ftypmp42", File.ReadAllText(path));
                 File.Delete(path);
+
+                gopro.Shutter(true); // recorded from the camera's own button, then stopped here
+                camera.StopRecordMovie();
+                Assert.EndsWith("/videos/DCIM/100GOPRO/GX010002.MP4", (string)captured[1].Handle);
             }
         }
 

@@ -80,9 +80,13 @@ namespace CameraControl.Devices.GoPro
                     }
                 }
 
+                // An empty media list gives no file, and so the empty string callers check for.
+                if (string.IsNullOrEmpty(file))
+                {
+                    return string.Empty;
+                }
+
                 Log.Info($"Downloading {folder}/{file} from Gopro...");
-                // An empty media list still yields a non-empty URL with blank folder and file
-                // parts, so the empty-string check in callers does not catch it.
                 return $"{_baseUri}/videos/DCIM/{folder}/{file}";
             }
             catch (Exception exception)
@@ -108,17 +112,17 @@ namespace CameraControl.Devices.GoPro
                     endpoint = "/" + endpoint;
                 }
 
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 client.Timeout = TimeSpan.FromMilliseconds(Convert.ToDouble(timeoutMs));
                 client.DefaultRequestHeaders.Add("Accept", "application/json, */*");
 
-                var cancelTokenSource = new CancellationTokenSource();
+                using var cancelTokenSource = new CancellationTokenSource();
                 // The token and the client timeout share one limit, so the request is abandoned at
                 // timeoutMs either way.
                 cancelTokenSource.CancelAfter(TimeSpan.FromMilliseconds(timeoutMs));
 
                 var endpointUri = $"{_baseUri}{endpoint}";
-                var response = await client.GetAsync(endpointUri, cancelTokenSource.Token);
+                using var response = await client.GetAsync(endpointUri, cancelTokenSource.Token);
 
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -271,9 +275,9 @@ namespace CameraControl.Devices.GoPro
                 }
 
                 var target = new Uri(fileToDownloadUri);
-                var client = new HttpClient();
+                using var client = new HttpClient();
 
-                var response = await client.GetAsync(target);
+                using var response = await client.GetAsync(target);
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     using (var fileStream = new FileStream(localFileFullPath, FileMode.CreateNew))
@@ -327,6 +331,10 @@ namespace CameraControl.Devices.GoPro
         /// </summary>
         public override void StopRecordMovie()
         {
+            // Set before the stop so the polling loop runs at least once and waits while the camera
+            // finishes writing the video, whatever busy state was stored during recording.
+            IsBusy = true;
+
             try
             {
                 SendCommandToStopRecordingMovie();

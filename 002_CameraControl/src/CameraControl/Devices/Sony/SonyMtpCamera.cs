@@ -373,10 +373,10 @@ namespace CameraControl.Devices.Sony
                 else if (objectCount != _lastObjectInMemory)
                 {
                     _lastObjectInMemory = objectCount;
-                    // a changed counter in the 0x8000 range means a buffered frame is ready:
-                    // fire the capture event now if requested, otherwise park it for the
-                    // capture wait. Lower counter values are ignored.
-                    if (objectCount >= 0x8000)
+                    // a changed counter above 0x8000 means a buffered frame is ready: fire the
+                    // capture event now if requested, otherwise park it for the capture wait.
+                    // 0x8000 itself is the emptied buffer, and it and lower values are ignored.
+                    if (objectCount > 0x8000)
                     {
                         _pendingCapturedImage = true;
                         // While a capture is waiting, the flag stays set so the waiting capture

@@ -698,6 +698,10 @@ namespace NikonControl.Devices.Canon
 				EosCamera.Shutdown -= HandleCameraShutdown;
 				EosCamera.PictureTaken -= HandlePictureUpdate;
 				EosCamera.LiveViewUpdate -= HandleVideoUpdate;
+				EosCamera.LiveViewStopped -= HandleLiveViewStopped;
+				EosCamera.LiveViewStarted -= HandleLiveViewStarted;
+				EosCamera.PropertyChanged -= EosCamera_PropertyChanged;
+				EosCamera.VideoDownloadFailed -= HandleVideoDownloadFailed;
 				EosCamera.Dispose();
 				EosCamera = null;
 			}
@@ -1293,12 +1297,13 @@ namespace NikonControl.Devices.Canon
 				do
 				{
 					setRetryCount--;
+					setRetryRequired = false;
 					try
 					{
 						EosCamera.SetProperty(ObjectProperties.PROP_TV, val);
 						Log.Info("Changed Shutterspeed to: " + _shutterTable[(uint) val]);
 						// A non-zero read-back that differs from the requested code is raised as a
-						// busy error and logged. The exception does not leave this method.
+						// busy error, logged and retried. The exception does not leave this method.
 						var propv = EosCamera.GetProperty(ObjectProperties.PROP_TV);
 						if (propv != 0 && propv != val) 
 							throw new EosException(EosErrorDeviceBusy, string.Format("Could not set shutter speed to {0}. Retrying...", propv));
@@ -1306,6 +1311,7 @@ namespace NikonControl.Devices.Canon
 					catch (EosException eosExp)
 					{
 						Log.Error($"Error set property shutter speed: {eosExp} {eosExp.EosErrorCode}");
+						setRetryRequired = eosExp.EosErrorCode == EosErrorDeviceBusy;
 					}
 					catch (Exception exp)
 					{

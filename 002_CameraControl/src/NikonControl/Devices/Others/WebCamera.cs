@@ -667,7 +667,8 @@ namespace NikonControl.Devices.Others
                 else
                 {
                     var nAudoSource = new NAudioSource();
-                    nAudoSource.RecordingSources.All(a => a.Active = false);
+                    foreach (var recordingSource in nAudoSource.RecordingSources)
+                        recordingSource.Active = false;
                     var selectedInput = nAudoSource.RecordingSources.Where(a => a.Id == AppSettings.Instance.SelectedWebcamAudioInputId).FirstOrDefault();
                     if (selectedInput != null)
                     {
@@ -760,9 +761,9 @@ namespace NikonControl.Devices.Others
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                //Ignore
+                BaseCameraDevice.Log.Error("Writing the recording failed", ex);
             }
         }
 
@@ -778,11 +779,12 @@ namespace NikonControl.Devices.Others
                 // The writer must finish before the encoder is disposed, or queued frames would be
                 // written to a closed encoder.
                 _writeTask.Wait();
-                _videoEncoder.Dispose();
+                // A recorder-only camera stopped before its first frame has no encoder.
+                _videoEncoder?.Dispose();
 
                 _framesToWrite.Dispose();
 
-                if (_videoEncoder.SupportsAudio && _audioProvider != null)
+                if (_audioProvider != null)
                 {
                     _audioProvider.Stop();
                     _audioProvider.DataAvailable -= AudioProvider_DataAvailable;

@@ -159,6 +159,7 @@ namespace NikonControl.Devices.Sony
             catch (Exception e)
             {
                 Log.Error("Error initialize device", e);
+                return false;
             }
             return true;
         }
@@ -327,6 +328,10 @@ namespace NikonControl.Devices.Sony
             } while (retries-- > 0);
 
             TransferProgress = 0;
+            if (data?.Data == null)
+            {
+                throw new DeviceException("Unable to transfer file from Sony camera", data?.ErrorCode ?? 0);
+            }
         }
 
         public byte[] TransferFileToStream(object o)
@@ -495,9 +500,13 @@ namespace NikonControl.Devices.Sony
                 if (data?.Data != null)
                 {
                     SonyPropertyParser parser = new SonyPropertyParser();
-                    foreach (var prop in parser.ParsePropertyData(data.Data))
+                    // Reloads from several property events are applied one at a time.
+                    lock (dc)
                     {
-                        AddOrUpdateProperty(prop);
+                        foreach (var prop in parser.ParsePropertyData(data.Data))
+                        {
+                            AddOrUpdateProperty(prop);
+                        }
                     }
 
                     return true;
@@ -871,7 +880,7 @@ namespace NikonControl.Devices.Sony
                 }
             }
 
-            DownloadLatestFileAsync();
+            DownloadLatestFileAsync().ContinueWith(task => Log.Error("Sony video download failed", task.Exception), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private void WaitForFocus()
