@@ -94,6 +94,7 @@ namespace CameraControl.Devices.Example
             _liveViewTimer.Interval = 66;
             _liveViewTimer.Stop();
             _liveViewTimer.Tick += _liveViewTimer_Tick;
+            _uiContext = SynchronizationContext.Current;
             CameraDevice = cameraDevice;
             CameraDevice.CameraDisconnected += new CameraDisconnectedEventHandler(CameraDevice_CameraDisconnected);
             InitializeComponent();
@@ -132,6 +133,7 @@ namespace CameraControl.Devices.Example
         }
 
         private System.Windows.Forms.Timer _liveViewTimer = new System.Windows.Forms.Timer();
+        private readonly SynchronizationContext _uiContext;
         /// <summary>
         /// Runs on the UI thread. Reads a frame, ends live view when the countdown runs out or a
         /// shot is fired, and otherwise draws the composite. An error while decoding or drawing
@@ -183,9 +185,9 @@ namespace CameraControl.Devices.Example
             try
             {
                 // The image starts at ImageDataPosition within ImageData.
-                MemoryStream ms = new MemoryStream(liveViewData.ImageData, liveViewData.ImageDataPosition, liveViewData.ImageData.Length - liveViewData.ImageDataPosition);
+                using MemoryStream ms = new MemoryStream(liveViewData.ImageData, liveViewData.ImageDataPosition, liveViewData.ImageData.Length - liveViewData.ImageDataPosition);
 
-                Bitmap liveViewBitMap = new Bitmap(ms);
+                using Bitmap liveViewBitMap = new Bitmap(ms);
                 // Layout and scales are recomputed only when the frame size changes; the 0x0 start
                 // forces it on the first frame. myCombinedBitmap, the output size and the screen
                 // size must be set before.
@@ -285,7 +287,7 @@ namespace CameraControl.Devices.Example
 
                 ProcessUsingLockbitsAndUnsafeAndParallel(liveViewBitMap, myBackgroudBitmap, myCombinedBitmap, myOverlayBitmap);
 
-                Graphics g = Graphics.FromImage(pictureBoxBitmap);
+                using Graphics g = Graphics.FromImage(pictureBoxBitmap);
 
                 int ka;
                 ka = iFrameCount/iframeSkipCount;
@@ -295,7 +297,7 @@ namespace CameraControl.Devices.Example
                 ColorMatrix colorMatrix1 = new ColorMatrix();
                 // Matrix33 scales alpha: the countdown is drawn at 50% opacity.
                 colorMatrix1.Matrix33 = (float)0.50;
-                ImageAttributes imgAttribute1 = new ImageAttributes();
+                using ImageAttributes imgAttribute1 = new ImageAttributes();
                 imgAttribute1.SetColorMatrix(colorMatrix1, ColorMatrixFlag.Default,
                                              ColorAdjustType.Bitmap);
                 g.DrawImage(myCombinedBitmap, new Point(imageOutputX, imageOutputY));
@@ -394,7 +396,7 @@ namespace CameraControl.Devices.Example
                                  ((int) ((srcData3.Height - y - 1)*dForegroundScale) + iFromYOffset)*bytesPerPixel1;
                                 if (bMirror == 1)
                                 {
-                                    Index2 = (int)(x * dForegroundScale) * ForegroundBitmapStride +
+                                    Index2 = (int)((srcData3.Width - x - 1) * dForegroundScale) * ForegroundBitmapStride +
                                              ((int)((srcData3.Height - y - 1) * dForegroundScale) + iFromYOffset) * bytesPerPixel1;
                                 }
                                    
@@ -412,7 +414,7 @@ namespace CameraControl.Devices.Example
                             {
 
                                  Index2 = (int)(y * dForegroundScale) * ForegroundBitmapStride
-                                        + (int)((srcData3.Width - x - 1) * dForegroundScale) * bytesPerPixel1;
+                                        + ((int)((srcData3.Width - x - 1) * dForegroundScale) + iFromXOffset) * bytesPerPixel1;
                             }
                         }
                     }
@@ -555,7 +557,7 @@ namespace CameraControl.Devices.Example
 
 
             // Windows Forms timers raise Tick through the UI thread's message loop, so Start is
-            // marshalled there.
+            // marshalled there; before the form has a handle, through the UI thread's context.
             MethodInvoker ab = () =>
                                     {
                                         _liveViewTimer.Start();
@@ -567,7 +569,7 @@ namespace CameraControl.Devices.Example
             }
             else
             {
-                ab();
+                _uiContext.Post(state => ab(), null);
             }
         }
 
@@ -626,6 +628,7 @@ namespace CameraControl.Devices.Example
         /// </summary>
         private void LiveViewForm_FormClosing( object sender, FormClosingEventArgs e )
         {
+            CameraDevice.CameraDisconnected -= CameraDevice_CameraDisconnected;
             btn_stop_Click(null, null);
         }
 
@@ -672,7 +675,7 @@ namespace CameraControl.Devices.Example
                 if (dRed >= dBaseRed * 1.4)
                     dRedKey = (dRed - dBaseRed * 1.4) / (255 - dBaseRed * 1.4);
                 else
-                    dRedKey = 1 - dRed / dBaseRed * 1.4;
+                    dRedKey = 1 - dRed / (dBaseRed * 1.4);
                 if (dGreen >= dBaseGreen)
                     dGreenKey = (dGreen - dBaseGreen) / (255 - dBaseGreen);
                 else
@@ -680,7 +683,7 @@ namespace CameraControl.Devices.Example
                 if (dBlue >= dBaseBlue * 1.4)
                     dBlueKey = (dBlue - dBaseBlue * 1.4) / (255 - dBaseBlue * 1.4);
                 else
-                    dBlueKey = 1 - dBlue / dBaseBlue * 1.4;
+                    dBlueKey = 1 - dBlue / (dBaseBlue * 1.4);
 
                 double dFinalAlpha = 1;
                 // A pixel within 4 levels of the base colour is backdrop outright.

@@ -81,6 +81,22 @@ namespace CameraControl.Tests
             return path;
         }
 
+        /// <summary>Has the simulated bodies serve this 640x424 frame, drawn over the backdrop.</summary>
+        private static void ServeFrame(Action<Graphics> draw)
+        {
+            string frame = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".jpg");
+            using (var bitmap = new Bitmap(640, 424, PixelFormat.Format24bppRgb))
+            {
+                using (var g = Graphics.FromImage(bitmap))
+                {
+                    g.Clear(SimulatedScene.Backdrop);
+                    draw(g);
+                }
+                bitmap.Save(frame, ImageFormat.Jpeg);
+            }
+            Environment.SetEnvironmentVariable(SimulatedScene.JpegVariable, frame);
+        }
+
         [Fact]
         public void ShippedSettingsRunTheCountdownAndPrintOk()
         {
@@ -185,26 +201,39 @@ namespace CameraControl.Tests
             Assert.Equal(179, rotated.iFromYOffset);
             Near(200, 40, 40, rotated.myCombinedBitmap.GetPixel(300, 300));
             Near(0, 177, 64, rotated.myCombinedBitmap.GetPixel(300, 100));
+
+            // mirrored portrait: camera column = (299 - x) * 424/450 + 178
+            var portraitMirrored = Start(Settings("OutputWidth", "300", "OutputHeight", "450", "Mirror", "1"), out _, out _);
+            Tick(portraitMirrored, 15);
+            Near(200, 40, 40, portraitMirrored.myCombinedBitmap.GetPixel(250, 225));
+            Near(0, 177, 64, portraitMirrored.myCombinedBitmap.GetPixel(50, 225));
+
+            // mirrored rotated: camera row = (599 - x) * 424/600, on a frame whose top 150 rows are figure
+            ServeFrame(g => g.FillRectangle(new SolidBrush(SimulatedScene.Figure), 0, 0, 640, 150));
+            try
+            {
+                var rotatedMirrored = Start(Settings("CameraRotated", "1", "Mirror", "1"), out _, out _);
+                Tick(rotatedMirrored, 15);
+                Near(200, 40, 40, rotatedMirrored.myCombinedBitmap.GetPixel(500, 200));
+                Near(0, 177, 64, rotatedMirrored.myCombinedBitmap.GetPixel(100, 200));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(SimulatedScene.JpegVariable, null);
+            }
         }
 
         [Fact]
         public void KeyingKeepsForegroundDarkAndGreyPixelsAndMeasuresTheBackdrop()
         {
-            string frame = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".jpg");
-            using (var bitmap = new Bitmap(640, 424, PixelFormat.Format24bppRgb))
-            {
-                using (var g = Graphics.FromImage(bitmap))
-                {
-                    g.Clear(SimulatedScene.Backdrop);
-                    g.FillRectangle(new SolidBrush(Color.FromArgb(200, 40, 40)), 64, 106, 106, 106);
-                    g.FillRectangle(new SolidBrush(Color.FromArgb(20, 20, 20)), 212, 106, 106, 106);
-                    g.FillRectangle(new SolidBrush(Color.FromArgb(128, 134, 128)), 360, 106, 106, 106);
-                    g.FillRectangle(new SolidBrush(Color.FromArgb(0, 90, 32)), 64, 254, 106, 106);
-                }
-                bitmap.Save(frame, ImageFormat.Jpeg);
-            }
             string background = SavePicture(600, 400, g => g.Clear(Color.Blue), PixelFormat.Format24bppRgb);
-            Environment.SetEnvironmentVariable(SimulatedScene.JpegVariable, frame);
+            ServeFrame(g =>
+            {
+                g.FillRectangle(new SolidBrush(Color.FromArgb(200, 40, 40)), 64, 106, 106, 106);
+                g.FillRectangle(new SolidBrush(Color.FromArgb(20, 20, 20)), 212, 106, 106, 106);
+                g.FillRectangle(new SolidBrush(Color.FromArgb(128, 134, 128)), 360, 106, 106, 106);
+                g.FillRectangle(new SolidBrush(Color.FromArgb(0, 90, 32)), 64, 254, 106, 106);
+            });
             try
             {
                 var form = Start(Settings("GreenScreen", "1", "BackgroundFile", background), out _, out _);
