@@ -69,14 +69,15 @@ namespace CameraControl.Tests
                 $"expected about ({red},{green},{blue}), got ({actual.R},{actual.G},{actual.B})");
         }
 
-        private static string SavePicture(int width, int height, Action<Graphics> draw, PixelFormat format = PixelFormat.Format32bppArgb)
+        private static string SavePicture(int width, int height, Action<Graphics> draw, PixelFormat format = PixelFormat.Format32bppArgb, ImageFormat fileFormat = null)
         {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            fileFormat = fileFormat ?? ImageFormat.Png;
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + "." + fileFormat);
             using (var bitmap = new Bitmap(width, height, format))
             {
                 using (var g = Graphics.FromImage(bitmap))
                     draw(g);
-                bitmap.Save(path, ImageFormat.Png);
+                bitmap.Save(path, fileFormat);
             }
             return path;
         }
@@ -84,16 +85,11 @@ namespace CameraControl.Tests
         /// <summary>Has the simulated bodies serve this 640x424 frame, drawn over the backdrop.</summary>
         private static void ServeFrame(Action<Graphics> draw)
         {
-            string frame = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".jpg");
-            using (var bitmap = new Bitmap(640, 424, PixelFormat.Format24bppRgb))
+            string frame = SavePicture(640, 424, g =>
             {
-                using (var g = Graphics.FromImage(bitmap))
-                {
-                    g.Clear(SimulatedScene.Backdrop);
-                    draw(g);
-                }
-                bitmap.Save(frame, ImageFormat.Jpeg);
-            }
+                g.Clear(SimulatedScene.Backdrop);
+                draw(g);
+            }, PixelFormat.Format24bppRgb, ImageFormat.Jpeg);
             Environment.SetEnvironmentVariable(SimulatedScene.JpegVariable, frame);
         }
 
