@@ -178,7 +178,7 @@ public class WiredGoProCamera : GoProBaseCamera {
     public override bool SetAutoPowerDownToNever() {
         var success = false;
         Task.Run(async () => {
-            success = await SetSettingToOption(59, 0);
+            success = await SetSettingToOption(SETTING_ID_AUTO_POWER_DOWN, 0);
 
         }).Wait();
         return success;
@@ -186,7 +186,7 @@ public class WiredGoProCamera : GoProBaseCamera {
     public override bool SetPhotoOutputToStandard() {
         var success = false;
         Task.Run(async () => {
-            success = await SetSettingToOption(125, 0);
+            success = await SetSettingToOption(SETTING_ID_PHOTO_OUTPUT, 0);
 
         }).Wait();
         return success;

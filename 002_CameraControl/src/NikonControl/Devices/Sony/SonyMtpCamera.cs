@@ -168,10 +168,10 @@ namespace NikonControl.Devices.Sony
         {
             ExecuteReadDataEx(0x1003);
             ExecuteReadDataEx(0x9210, 1, 1);
-            ExecuteReadDataEx(0x9201, new List<uint> { 1, 0, 0 });
-            ExecuteReadDataEx(0x9201, new List<uint> { 2, 0, 0 });
-            ExecuteReadDataEx(0x9202, 300);
-            ExecuteReadDataEx(0x9201, new List<uint> { 3, 0, 0 });
+            ExecuteReadDataEx(PTP_OC_SONY_SDIO_Connect, new List<uint> { 1, 0, 0 });
+            ExecuteReadDataEx(PTP_OC_SONY_SDIO_Connect, new List<uint> { 2, 0, 0 });
+            ExecuteReadDataEx(PTP_OC_SONY_SDIO_GetExtDeviceInfo, 300);
+            ExecuteReadDataEx(PTP_OC_SONY_SDIO_Connect, new List<uint> { 3, 0, 0 });
         }
         private void ChangeModeToRemoteControl(bool waitForLiveViewToEnable = true)
         {
@@ -179,10 +179,10 @@ namespace NikonControl.Devices.Sony
             // opcode. The rest of the handshake runs in the same order in both.
             ExecuteReadDataEx(0x1003);
             ExecuteReadDataEx(0x1002, 1, 1);
-            ExecuteReadDataEx(0x9201, new List<uint> {1, 0, 0});
-            ExecuteReadDataEx(0x9201, new List<uint> {2, 0, 0});
-            ExecuteReadDataEx(0x9202, 300);
-            ExecuteReadDataEx(0x9201, new List<uint> {3, 0, 0});
+            ExecuteReadDataEx(PTP_OC_SONY_SDIO_Connect, new List<uint> {1, 0, 0});
+            ExecuteReadDataEx(PTP_OC_SONY_SDIO_Connect, new List<uint> {2, 0, 0});
+            ExecuteReadDataEx(PTP_OC_SONY_SDIO_GetExtDeviceInfo, 300);
+            ExecuteReadDataEx(PTP_OC_SONY_SDIO_Connect, new List<uint> {3, 0, 0});
 
             if (waitForLiveViewToEnable)
             {
@@ -191,8 +191,8 @@ namespace NikonControl.Devices.Sony
 
             // These two values are written each time the session returns to remote mode: at init
             // and after each video transfer.
-            SetProperty(0x9205, BitConverter.GetBytes((ushort)17), PTP_DPC_SONY_SaveDestinationPhotos);
-            SetProperty(0x9205, BitConverter.GetBytes((ushort)2), 0xD269);
+            SetProperty(PTP_OC_SONY_SDIO_SetExtDevicePropValue, BitConverter.GetBytes((ushort)17), PTP_DPC_SONY_SaveDestinationPhotos);
+            SetProperty(PTP_OC_SONY_SDIO_SetExtDevicePropValue, BitConverter.GetBytes((ushort)2), 0xD269);
         }
         private void WaitUntilLiveviewStarts()
         {
@@ -380,8 +380,8 @@ namespace NikonControl.Devices.Sony
         {
             // Only response code 0x2001 counts as success. Any other code is logged and returns
             // false without reloading properties.
-            MTPDataResponse value = ExecuteReadDataEx(0x9212, new List<uint>() { 2, 1, 0 }, 100, 0);
-            if (value.ErrorCode != 0x2001)
+            MTPDataResponse value = ExecuteReadDataEx(PTP_OC_SONY_ContentTransferMode, new List<uint>() { 2, 1, 0 }, 100, 0);
+            if (value.ErrorCode != PTP_RC_OK)
             {
                 Log.Error("CT Mode  0x" + value.ErrorCode.ToString("X"));
                 return false;
@@ -412,7 +412,7 @@ namespace NikonControl.Devices.Sony
                 if (driveMode != 0x00000001)
                 {
                     Log.Info("DriveMode is 0x" + driveMode.ToString("X") + ", setting to Single Shot");
-                    SetProperty(0x9205, BitConverter.GetBytes((uint)0x00000001), PTP_DPC_SONY_DriveMode, -1);
+                    SetProperty(PTP_OC_SONY_SDIO_SetExtDevicePropValue, BitConverter.GetBytes((uint)0x00000001), PTP_DPC_SONY_DriveMode, -1);
                 }
             }
 
@@ -421,22 +421,22 @@ namespace NikonControl.Devices.Sony
                 // Half-press (2) starts autofocus, and the full press (2 on Capture) follows only
                 // after the focus wait. Both are released with 1 afterwards, Capture first and
                 // AutoFocus second.
-                SetProperty(0x9207, BitConverter.GetBytes((ushort)0x0002), PTP_DPC_SONY_AutoFocus, -1);
+                SetProperty(PTP_OC_SONY_SDIO_ControlDevice, BitConverter.GetBytes((ushort)0x0002), PTP_DPC_SONY_AutoFocus, -1);
             }
 
             WaitForFocus();
 
             lock (dc)
             {
-                SetProperty(0x9207, BitConverter.GetBytes((ushort)0x0002), PTP_DPC_SONY_Capture, -1);
+                SetProperty(PTP_OC_SONY_SDIO_ControlDevice, BitConverter.GetBytes((ushort)0x0002), PTP_DPC_SONY_Capture, -1);
             }
 
             // The shutter stays pressed for 200 ms before it is released.
             Thread.Sleep(200);
             lock (dc)
             {
-                SetProperty(0x9207, BitConverter.GetBytes((ushort)0x0001), PTP_DPC_SONY_Capture, -1);
-                SetProperty(0x9207, BitConverter.GetBytes((ushort)0x0001), PTP_DPC_SONY_AutoFocus, -1);
+                SetProperty(PTP_OC_SONY_SDIO_ControlDevice, BitConverter.GetBytes((ushort)0x0001), PTP_DPC_SONY_Capture, -1);
+                SetProperty(PTP_OC_SONY_SDIO_ControlDevice, BitConverter.GetBytes((ushort)0x0001), PTP_DPC_SONY_AutoFocus, -1);
             }
         }
 
@@ -494,7 +494,7 @@ namespace NikonControl.Devices.Sony
                 MTPDataResponse data;
                 lock (dc)
                 {
-                    data = ExecuteReadDataEx(0x9209);
+                    data = ExecuteReadDataEx(PTP_OC_SONY_SDIO_GetAllDevicePropInfo);
                 }
 
                 if (data?.Data != null)
@@ -592,7 +592,7 @@ namespace NikonControl.Devices.Sony
 
             // The value is encoded by the stored property itself, so the byte width matches the
             // camera's data type for that code.
-            SetProperty(0x9205, prop.GetBytesFromValue(val), code);
+            SetProperty(PTP_OC_SONY_SDIO_SetExtDevicePropValue, prop.GetBytesFromValue(val), code);
         }
 
         private void AddOrUpdateProperty(SonyMtpProperty property)
@@ -603,7 +603,7 @@ namespace NikonControl.Devices.Sony
                 {
                     // Type 0xFFFF is compared as a string, and all other types numerically.
                     // Possible values are copied only when the numeric value changes.
-                    if (property.DataTypeCode == 0xFFFF)
+                    if (property.DataTypeCode == SonyMtpProperty.StringType)
                     {
                         //string
                         var prev = _cameraProperties[property.PropertyCode].Value?.ToString() ?? "";
@@ -811,15 +811,15 @@ namespace NikonControl.Devices.Sony
 
         public override void AutoFocus()
         {
-            SetProperty(0x9207, BitConverter.GetBytes((ushort) 0x0002), PTP_DPC_SONY_AutoFocus, -1);
+            SetProperty(PTP_OC_SONY_SDIO_ControlDevice, BitConverter.GetBytes((ushort) 0x0002), PTP_DPC_SONY_AutoFocus, -1);
             WaitForFocus();
-            SetProperty(0x9207, BitConverter.GetBytes((ushort) 0x0001), PTP_DPC_SONY_AutoFocus, -1);
+            SetProperty(PTP_OC_SONY_SDIO_ControlDevice, BitConverter.GetBytes((ushort) 0x0001), PTP_DPC_SONY_AutoFocus, -1);
         }
 
         public override void StartRecordMovie()
         {
             Log.Debug("Start RecordMovie");
-            SetProperty(0x9207, BitConverter.GetBytes((ushort)0x0002), PTP_DPC_SONY_Movie, -1);
+            SetProperty(PTP_OC_SONY_SDIO_ControlDevice, BitConverter.GetBytes((ushort)0x0002), PTP_DPC_SONY_Movie, -1);
         }
 
         public override void StopLiveView(bool forceStop = false)
@@ -836,7 +836,7 @@ namespace NikonControl.Devices.Sony
         {
             Log.Debug("Stopping RecordMovie");
             StopLiveView(false);
-            SetProperty(0x9207, BitConverter.GetBytes((ushort)0x0001), PTP_DPC_SONY_Movie, -1);
+            SetProperty(PTP_OC_SONY_SDIO_ControlDevice, BitConverter.GetBytes((ushort)0x0001), PTP_DPC_SONY_Movie, -1);
 
             // If the camera never reported a recording status, there is no wait and the download
             // starts at once.
@@ -866,7 +866,7 @@ namespace NikonControl.Devices.Sony
                         if (sinceLastResend >= RESEND_INTERVAL_MS)
                         {
                             Log.Debug("Reissuing stop recording command");
-                            SetProperty(0x9207, BitConverter.GetBytes((ushort)0x0001), PTP_DPC_SONY_Movie, -1);
+                            SetProperty(PTP_OC_SONY_SDIO_ControlDevice, BitConverter.GetBytes((ushort)0x0001), PTP_DPC_SONY_Movie, -1);
                             sinceLastResend = 0;
                         }
                     }
