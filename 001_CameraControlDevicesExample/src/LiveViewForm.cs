@@ -432,10 +432,10 @@ namespace CameraControl.Devices.Example
                         iBackgroundGreen = BackgroundBitmapPtrFirstPixel[Index17 + 1];
                         iBackgroundRed = BackgroundBitmapPtrFirstPixel[Index17 + 2];
                     }
-                    ((byte*) CombineBitmapPtrFirstPixel)[CombineIndex1] = (byte) (iBackgroundBlue);
-                    ((byte*) CombineBitmapPtrFirstPixel)[CombineIndex1 + 1] = (byte) (iBackgroundGreen);
-                    ((byte*) CombineBitmapPtrFirstPixel)[CombineIndex1 + 2] = (byte) (iBackgroundRed);
-                    ((byte*) CombineBitmapPtrFirstPixel)[CombineIndex1 + 3] = 255;
+                    CombineBitmapPtrFirstPixel[CombineIndex1] = (byte) (iBackgroundBlue);
+                    CombineBitmapPtrFirstPixel[CombineIndex1 + 1] = (byte) (iBackgroundGreen);
+                    CombineBitmapPtrFirstPixel[CombineIndex1 + 2] = (byte) (iBackgroundRed);
+                    CombineBitmapPtrFirstPixel[CombineIndex1 + 3] = 255;
                     
 
                     // Outside the clip rectangle the background written above remains.
@@ -451,17 +451,17 @@ namespace CameraControl.Devices.Example
                         if (bGreenScreen == 1)
                         {
                             CombinePhotobooth(pMySystemInfo, iRed, iGreen, iBlue, out dRedOut, out dGreenOut, out dBlueOut, out dAlpha);
-                            ((byte*)CombineBitmapPtrFirstPixel)[CombineIndex1] = (byte)(dBlueOut * dAlpha + iBackgroundBlue * (1 - dAlpha));
-                            ((byte*)CombineBitmapPtrFirstPixel)[CombineIndex1 + 1] = (byte)(dGreenOut * dAlpha + iBackgroundGreen * (1 - dAlpha));
-                            ((byte*)CombineBitmapPtrFirstPixel)[CombineIndex1 + 2] = (byte)(dRedOut * dAlpha + iBackgroundRed * (1 - dAlpha));
-                            ((byte*)CombineBitmapPtrFirstPixel)[CombineIndex1 + 3] = 255;
+                            CombineBitmapPtrFirstPixel[CombineIndex1] = (byte)(dBlueOut * dAlpha + iBackgroundBlue * (1 - dAlpha));
+                            CombineBitmapPtrFirstPixel[CombineIndex1 + 1] = (byte)(dGreenOut * dAlpha + iBackgroundGreen * (1 - dAlpha));
+                            CombineBitmapPtrFirstPixel[CombineIndex1 + 2] = (byte)(dRedOut * dAlpha + iBackgroundRed * (1 - dAlpha));
+                            CombineBitmapPtrFirstPixel[CombineIndex1 + 3] = 255;
                         }
                         else
                         {
-                            ((byte*)CombineBitmapPtrFirstPixel)[CombineIndex1] = (byte)iBlue;
-                            ((byte*)CombineBitmapPtrFirstPixel)[CombineIndex1 + 1] = (byte)iGreen;
-                            ((byte*)CombineBitmapPtrFirstPixel)[CombineIndex1 + 2] = (byte)iRed;
-                            ((byte*)CombineBitmapPtrFirstPixel)[CombineIndex1 + 3] = 255;
+                            CombineBitmapPtrFirstPixel[CombineIndex1] = (byte)iBlue;
+                            CombineBitmapPtrFirstPixel[CombineIndex1 + 1] = (byte)iGreen;
+                            CombineBitmapPtrFirstPixel[CombineIndex1 + 2] = (byte)iRed;
+                            CombineBitmapPtrFirstPixel[CombineIndex1 + 3] = 255;
                         }
                         // overlay image added here
                         if (myOverlayBitmap != null)
@@ -476,16 +476,16 @@ namespace CameraControl.Devices.Example
                             // lies beneath.
                             double iOverlayAlpha = ((double) OverlayBitmapPtrFirstPixel[Index16 + 3])/255;
 
-                            ((byte*) CombineBitmapPtrFirstPixel)[CombineIndex1] =
+                            CombineBitmapPtrFirstPixel[CombineIndex1] =
                                 (byte) (((CombineBitmapPtrFirstPixel)[CombineIndex1]*(1 - iOverlayAlpha))
                                         + ((iOverlayBlue*iOverlayAlpha)));
-                            ((byte*) CombineBitmapPtrFirstPixel)[CombineIndex1 + 1] =
+                            CombineBitmapPtrFirstPixel[CombineIndex1 + 1] =
                                 (byte) (((CombineBitmapPtrFirstPixel)[CombineIndex1 + 1]*(1 - iOverlayAlpha))
                                         + ((iOverlayGreen*iOverlayAlpha)));
-                            ((byte*) CombineBitmapPtrFirstPixel)[CombineIndex1 + 2] =
+                            CombineBitmapPtrFirstPixel[CombineIndex1 + 2] =
                                 (byte) (((CombineBitmapPtrFirstPixel)[CombineIndex1 + 2]*(1 - iOverlayAlpha))
                                         + ((iOverlayRed*iOverlayAlpha)));
-                            ((byte*) CombineBitmapPtrFirstPixel)[CombineIndex1 + 3] = 255;
+                            CombineBitmapPtrFirstPixel[CombineIndex1 + 3] = 255;
                         }
                     }
                 }
@@ -1311,7 +1311,7 @@ namespace CameraControl.Devices.Example
 
               if (lCountGreens > 0)
               {
-                  dAverageValue = (double)(dAverageValue / lCountGreens);
+                  dAverageValue = dAverageValue / lCountGreens;
               }
               else
               {

@@ -52,7 +52,7 @@ namespace CameraControl.Devices
 
             // Logging runs outside the lock and any failure in it is swallowed, so reporting an
             // error never throws back to the caller.
-            try { Log.Debug((object)ort, fehler); }
+            try { Log.Debug(ort, fehler); }
             catch (Exception) { }
         }
 

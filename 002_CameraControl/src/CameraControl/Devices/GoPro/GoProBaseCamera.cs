@@ -113,7 +113,7 @@ namespace CameraControl.Devices.GoPro
                 }
 
                 using var client = new HttpClient();
-                client.Timeout = TimeSpan.FromMilliseconds(Convert.ToDouble(timeoutMs));
+                client.Timeout = TimeSpan.FromMilliseconds(timeoutMs);
                 client.DefaultRequestHeaders.Add("Accept", "application/json, */*");
 
                 using var cancelTokenSource = new CancellationTokenSource();
@@ -155,8 +155,6 @@ namespace CameraControl.Devices.GoPro
         {
             // Trying to fetch data every 400ms for a total of 7 seconds (17 tries)
             var triesLeft = 17;
-            // 17 tries of 400 ms each make about 7 seconds, since a failed try ends at its
-            // timeout.
             var timeoutMs = 400;
             var settingIDAntiFlicker = GoProBluetoothDeviceHelper.SETTING_ID_ANTI_FLICKER.ToString(CultureInfo.InvariantCulture);
 

@@ -40,8 +40,7 @@ public class GoProCamera : GoProBaseCamera {
 
         DisplayName = goProBluetoothDeviceHelper.DeviceId + " " + modelName;
         _hasModelNameBeenAddedToDisplayName = true;
-        var deviceNameWithoutSerial = "GoPro " + modelName;
-        _deviceNameWithoutSerial = deviceNameWithoutSerial;
+        _deviceNameWithoutSerial = "GoPro " + modelName;
         DeviceName = goProBluetoothDeviceHelper.AccessPointName;
         _hasCameraNameBeenRead = true;
         DeviceId = goProBluetoothDeviceHelper.DeviceId;
@@ -101,8 +100,7 @@ public class GoProCamera : GoProBaseCamera {
         if(sender.ConnectionStatus == Windows.Devices.Bluetooth.BluetoothConnectionStatus.Disconnected) {
             if(_goProBluetoothDeviceHelper != null && _goProBluetoothDeviceHelper.BluetoothLEDevice != null) {
                 _goProBluetoothDeviceHelper.BluetoothLEDevice.ConnectionStatusChanged -= Device_ConnectionStatusChanged;
-                var args2 = new NikonControl.Devices.Classes.DisconnectCameraEventArgs();
-                OnCameraDisconnected(this, args2);
+                OnCameraDisconnected(this, new NikonControl.Devices.Classes.DisconnectCameraEventArgs());
             }
         }
     }

@@ -33,8 +33,7 @@ public class WiredGoProCamera : GoProBaseCamera {
 
         DisplayName = $"GoPro {deviceId} {modelName} {DeviceNameSuffix}";
         _hasModelNameBeenAddedToDisplayName = true;
-        var deviceNameWithoutSerial = "GoPro " + modelName;
-        _deviceNameWithoutSerial = deviceNameWithoutSerial;
+        _deviceNameWithoutSerial = "GoPro " + modelName;
         DeviceName = DisplayName;
         DeviceId = deviceId;
 
@@ -345,9 +344,8 @@ public class WiredGoProCamera : GoProBaseCamera {
         if(!ActivateVideoMode()) {
             throw new GoProFailureException("Cannot activate video mode on GoPro.");
         }
-        var startShutterResult = false;
         Task.Run(async () => {
-            startShutterResult = await SendCommandToStartShutter();
+            await SendCommandToStartShutter();
         }).Wait();
     }
 

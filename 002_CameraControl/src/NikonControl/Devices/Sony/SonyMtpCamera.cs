@@ -586,13 +586,12 @@ namespace NikonControl.Devices.Sony
 
         private void Prop_ValueChanged(object sender, string key, long val)
         {
-            ushort code = ((PropertyValue<long>)sender).Code;
             var p = (PropertyValue<long>)sender;
-            SonyMtpProperty prop = _cameraProperties[(uint)p.Code];
+            SonyMtpProperty prop = _cameraProperties[p.Code];
 
             // The value is encoded by the stored property itself, so the byte width matches the
             // camera's data type for that code.
-            SetProperty(PTP_OC_SONY_SDIO_SetExtDevicePropValue, prop.GetBytesFromValue(val), code);
+            SetProperty(PTP_OC_SONY_SDIO_SetExtDevicePropValue, prop.GetBytesFromValue(val), p.Code);
         }
 
         private void AddOrUpdateProperty(SonyMtpProperty property)
