@@ -376,15 +376,15 @@ namespace CameraControl.Devices.Example
             {
                 for (int x = 0; x < srcData3.Width; x++)
                 {
-                    int CombineIndex1 = y*CombineBitmapStride + x*bytesPerPixel3;
+                    int CombineIndex = y*CombineBitmapStride + x*bytesPerPixel3;
 
                     // Output pixel (x, y) reads the camera pixel at (x*scale, y*scale);
                     // dForegroundScale is camera pixels per output pixel, so 1.76 maps output
                     // column 100 to camera column 176.
-                    int Index2 = (int) (y*dForegroundScale)*ForegroundBitmapStride    + (int) (x*dForegroundScale)*bytesPerPixel1;  
+                    int ForegroundIndex = (int) (y*dForegroundScale)*ForegroundBitmapStride    + (int) (x*dForegroundScale)*bytesPerPixel1;  
                     if (bMirror == 1)
                     {
-                        Index2 = (int) (y*dForegroundScale)*ForegroundBitmapStride +
+                        ForegroundIndex = (int) (y*dForegroundScale)*ForegroundBitmapStride +
                             (int) ((srcData3.Width - x -1)*dForegroundScale)*bytesPerPixel1;
                     }
                     // A rotated camera image is read sideways: output x selects the camera row,
@@ -392,11 +392,11 @@ namespace CameraControl.Devices.Example
                     // iFromYOffset.
                     if (bCameraRotated == 1)
                     {
-                        Index2 = (int) (x*dForegroundScale)*ForegroundBitmapStride +
+                        ForegroundIndex = (int) (x*dForegroundScale)*ForegroundBitmapStride +
                                  ((int) ((srcData3.Height - y - 1)*dForegroundScale) + iFromYOffset)*bytesPerPixel1;
                                 if (bMirror == 1)
                                 {
-                                    Index2 = (int)((srcData3.Width - x - 1) * dForegroundScale) * ForegroundBitmapStride +
+                                    ForegroundIndex = (int)((srcData3.Width - x - 1) * dForegroundScale) * ForegroundBitmapStride +
                                              ((int)((srcData3.Height - y - 1) * dForegroundScale) + iFromYOffset) * bytesPerPixel1;
                                 }
                                    
@@ -408,12 +408,12 @@ namespace CameraControl.Devices.Example
                     {
                         if (bCameraRotated == 0)
                         {
-                            Index2 = (int) (y*dForegroundScale)*ForegroundBitmapStride +
+                            ForegroundIndex = (int) (y*dForegroundScale)*ForegroundBitmapStride +
                                      ((int) ((x)*dForegroundScale) + iFromXOffset)*bytesPerPixel1;
                             if (bMirror == 1)
                             {
 
-                                 Index2 = (int)(y * dForegroundScale) * ForegroundBitmapStride
+                                 ForegroundIndex = (int)(y * dForegroundScale) * ForegroundBitmapStride
                                         + ((int)((srcData3.Width - x - 1) * dForegroundScale) + iFromXOffset) * bytesPerPixel1;
                             }
                         }
@@ -426,24 +426,24 @@ namespace CameraControl.Devices.Example
                     int iBackgroundRed = 0;
                     if (bGreenScreen == 1)
                     {
-                        int Index17 = (int) (x*dBackgroundScaleX)*bytesPerPixel2 + (int) (((y*dBackgroundScaleY)))*
+                        int BackgroundIndex = (int) (x*dBackgroundScaleX)*bytesPerPixel2 + (int) (((y*dBackgroundScaleY)))*
                                       BackgroundBitmapStride;
-                        iBackgroundBlue = BackgroundBitmapPtrFirstPixel[Index17 + 0];
-                        iBackgroundGreen = BackgroundBitmapPtrFirstPixel[Index17 + 1];
-                        iBackgroundRed = BackgroundBitmapPtrFirstPixel[Index17 + 2];
+                        iBackgroundBlue = BackgroundBitmapPtrFirstPixel[BackgroundIndex + 0];
+                        iBackgroundGreen = BackgroundBitmapPtrFirstPixel[BackgroundIndex + 1];
+                        iBackgroundRed = BackgroundBitmapPtrFirstPixel[BackgroundIndex + 2];
                     }
-                    CombineBitmapPtrFirstPixel[CombineIndex1] = (byte) (iBackgroundBlue);
-                    CombineBitmapPtrFirstPixel[CombineIndex1 + 1] = (byte) (iBackgroundGreen);
-                    CombineBitmapPtrFirstPixel[CombineIndex1 + 2] = (byte) (iBackgroundRed);
-                    CombineBitmapPtrFirstPixel[CombineIndex1 + 3] = 255;
+                    CombineBitmapPtrFirstPixel[CombineIndex] = (byte) (iBackgroundBlue);
+                    CombineBitmapPtrFirstPixel[CombineIndex + 1] = (byte) (iBackgroundGreen);
+                    CombineBitmapPtrFirstPixel[CombineIndex + 2] = (byte) (iBackgroundRed);
+                    CombineBitmapPtrFirstPixel[CombineIndex + 3] = 255;
                     
 
                     // Outside the clip rectangle the background written above remains.
                     if ((y >= iSliderClipTop) && (y <= iSliderClipBottom) && (x >= iSliderClipLeft) && (x <= iSliderClipRight))
                     {
-                        int iBlue = ForegroundBitmapPtrFirstPixel[Index2];
-                        int iGreen = ForegroundBitmapPtrFirstPixel[Index2 + 1];
-                        int iRed = ForegroundBitmapPtrFirstPixel[Index2 + 2];
+                        int iBlue = ForegroundBitmapPtrFirstPixel[ForegroundIndex];
+                        int iGreen = ForegroundBitmapPtrFirstPixel[ForegroundIndex + 1];
+                        int iRed = ForegroundBitmapPtrFirstPixel[ForegroundIndex + 2];
                         double dRedOut = iRed;
                         double dGreenOut = iGreen;
                         double dBlueOut = iBlue;
@@ -451,41 +451,41 @@ namespace CameraControl.Devices.Example
                         if (bGreenScreen == 1)
                         {
                             CombinePhotobooth(pMySystemInfo, iRed, iGreen, iBlue, out dRedOut, out dGreenOut, out dBlueOut, out dAlpha);
-                            CombineBitmapPtrFirstPixel[CombineIndex1] = (byte)(dBlueOut * dAlpha + iBackgroundBlue * (1 - dAlpha));
-                            CombineBitmapPtrFirstPixel[CombineIndex1 + 1] = (byte)(dGreenOut * dAlpha + iBackgroundGreen * (1 - dAlpha));
-                            CombineBitmapPtrFirstPixel[CombineIndex1 + 2] = (byte)(dRedOut * dAlpha + iBackgroundRed * (1 - dAlpha));
-                            CombineBitmapPtrFirstPixel[CombineIndex1 + 3] = 255;
+                            CombineBitmapPtrFirstPixel[CombineIndex] = (byte)(dBlueOut * dAlpha + iBackgroundBlue * (1 - dAlpha));
+                            CombineBitmapPtrFirstPixel[CombineIndex + 1] = (byte)(dGreenOut * dAlpha + iBackgroundGreen * (1 - dAlpha));
+                            CombineBitmapPtrFirstPixel[CombineIndex + 2] = (byte)(dRedOut * dAlpha + iBackgroundRed * (1 - dAlpha));
+                            CombineBitmapPtrFirstPixel[CombineIndex + 3] = 255;
                         }
                         else
                         {
-                            CombineBitmapPtrFirstPixel[CombineIndex1] = (byte)iBlue;
-                            CombineBitmapPtrFirstPixel[CombineIndex1 + 1] = (byte)iGreen;
-                            CombineBitmapPtrFirstPixel[CombineIndex1 + 2] = (byte)iRed;
-                            CombineBitmapPtrFirstPixel[CombineIndex1 + 3] = 255;
+                            CombineBitmapPtrFirstPixel[CombineIndex] = (byte)iBlue;
+                            CombineBitmapPtrFirstPixel[CombineIndex + 1] = (byte)iGreen;
+                            CombineBitmapPtrFirstPixel[CombineIndex + 2] = (byte)iRed;
+                            CombineBitmapPtrFirstPixel[CombineIndex + 3] = 255;
                         }
                         // overlay image added here
                         if (myOverlayBitmap != null)
                         {
                             int OverlayX = (int) (x*dOverlayScaleX);
                             int OverlayY = (int) (y*dOverlayScaleY);
-                            int Index16 = OverlayY*OverlayBitmapStride + OverlayX*bytesPerPixel4;
-                            int iOverlayBlue = OverlayBitmapPtrFirstPixel[Index16];
-                            int iOverlayGreen = OverlayBitmapPtrFirstPixel[Index16 + 1];
-                            int iOverlayRed = OverlayBitmapPtrFirstPixel[Index16 + 2];
+                            int OverlayIndex = OverlayY*OverlayBitmapStride + OverlayX*bytesPerPixel4;
+                            int iOverlayBlue = OverlayBitmapPtrFirstPixel[OverlayIndex];
+                            int iOverlayGreen = OverlayBitmapPtrFirstPixel[OverlayIndex + 1];
+                            int iOverlayRed = OverlayBitmapPtrFirstPixel[OverlayIndex + 2];
                             // Overlay alpha 128 gives about 0.5, an even mix of overlay and what
                             // lies beneath.
-                            double iOverlayAlpha = ((double) OverlayBitmapPtrFirstPixel[Index16 + 3])/255;
+                            double dOverlayAlpha = ((double) OverlayBitmapPtrFirstPixel[OverlayIndex + 3])/255;
 
-                            CombineBitmapPtrFirstPixel[CombineIndex1] =
-                                (byte) (((CombineBitmapPtrFirstPixel)[CombineIndex1]*(1 - iOverlayAlpha))
-                                        + ((iOverlayBlue*iOverlayAlpha)));
-                            CombineBitmapPtrFirstPixel[CombineIndex1 + 1] =
-                                (byte) (((CombineBitmapPtrFirstPixel)[CombineIndex1 + 1]*(1 - iOverlayAlpha))
-                                        + ((iOverlayGreen*iOverlayAlpha)));
-                            CombineBitmapPtrFirstPixel[CombineIndex1 + 2] =
-                                (byte) (((CombineBitmapPtrFirstPixel)[CombineIndex1 + 2]*(1 - iOverlayAlpha))
-                                        + ((iOverlayRed*iOverlayAlpha)));
-                            CombineBitmapPtrFirstPixel[CombineIndex1 + 3] = 255;
+                            CombineBitmapPtrFirstPixel[CombineIndex] =
+                                (byte) (((CombineBitmapPtrFirstPixel)[CombineIndex]*(1 - dOverlayAlpha))
+                                        + ((iOverlayBlue*dOverlayAlpha)));
+                            CombineBitmapPtrFirstPixel[CombineIndex + 1] =
+                                (byte) (((CombineBitmapPtrFirstPixel)[CombineIndex + 1]*(1 - dOverlayAlpha))
+                                        + ((iOverlayGreen*dOverlayAlpha)));
+                            CombineBitmapPtrFirstPixel[CombineIndex + 2] =
+                                (byte) (((CombineBitmapPtrFirstPixel)[CombineIndex + 2]*(1 - dOverlayAlpha))
+                                        + ((iOverlayRed*dOverlayAlpha)));
+                            CombineBitmapPtrFirstPixel[CombineIndex + 3] = 255;
                         }
                     }
                 }
@@ -1005,7 +1005,7 @@ namespace CameraControl.Devices.Example
                      ImageLockMode.ReadWrite, ForegroundBitmap.PixelFormat);
 
               int heightInPixels = srcData.Height;
-              int widthInBytes = srcData.Width;
+              int widthInPixels = srcData.Width;
               int stride = srcData.Stride;
 
               long XY ;
@@ -1013,7 +1013,7 @@ namespace CameraControl.Devices.Example
               // Bytes per pixel taken from the stride: 640 pixels in a 2560-byte stride give 4.
               // Row padding is lost in the integer division; 641 pixels in a 1924-byte stride
               // still give 3. Channels are read in blue, green, red order.
-              int multiplier = stride / widthInBytes;
+              int multiplier = stride / widthInPixels;
               byte* whole = (byte*)(ulong)XY;
               int iOffsetRed = 2;
               int iOffsetGreen = 1;
@@ -1034,15 +1034,15 @@ namespace CameraControl.Devices.Example
               // 512 bins cover hues 0..359 in the first pass and saturation bins 0..200 in the
               // second.
               long[] hueHistogram = new long[512];
-              int bitOfFrame;
-              for(bitOfFrame=0;bitOfFrame<512; bitOfFrame++)
+              int iBin;
+              for(iBin=0;iBin<512; iBin++)
               {
-                  hueHistogram[bitOfFrame]=0;
+                  hueHistogram[iBin]=0;
               }
               int iX = 1;
               for (int y = 0; y < heightInPixels; y += iX)
               {
-                  for (int x = 0; x < widthInBytes; x += iX)
+                  for (int x = 0; x < widthInPixels; x += iX)
                   {
                       int xYMultiplied =  y * stride + x * multiplier;
                       iRedPixel = whole[xYMultiplied + iOffsetRed];
@@ -1125,26 +1125,26 @@ namespace CameraControl.Devices.Example
               }
               // Peak of the hue histogram; 107 stays when no pixel voted. Ties keep the lower hue.
               dCalcValue = 107;
-              int ktest4 = 0;
-              int ktest5;
-              for (ktest5 = 0; ktest5 < 360; ktest5++)
+              int iHuePeakCount = 0;
+              int iHue;
+              for (iHue = 0; iHue < 360; iHue++)
               {
 
-                  if (hueHistogram[ktest5] > ktest4)
+                  if (hueHistogram[iHue] > iHuePeakCount)
                   {
-                      ktest4 = (int)hueHistogram[ktest5];
-                      dCalcValue = ktest5;
+                      iHuePeakCount = (int)hueHistogram[iHue];
+                      dCalcValue = iHue;
                   }
               }
               lCountGreens = 0;
               whole = (byte*)(ulong)XY;
-              for (bitOfFrame = 0; bitOfFrame < 512; bitOfFrame++)
+              for (iBin = 0; iBin < 512; iBin++)
               {
-                  hueHistogram[bitOfFrame] = 0;
+                  hueHistogram[iBin] = 0;
               }
               for (int y = 0; y < heightInPixels; y += iX)
               {
-                  for (int x = 0; x < widthInBytes; x += iX)
+                  for (int x = 0; x < widthInPixels; x += iX)
                   {
                       int xYMultiplied =  y * stride + x * multiplier;
                       iRedPixel = whole[xYMultiplied + iOffsetRed];
@@ -1224,15 +1224,15 @@ namespace CameraControl.Devices.Example
               // The saturation peak is searched from bin 15 upward, defaulting to bin 127 (0.635)
               // when all are empty, then divided back to 0..1.
               dCalcSaturation = 127;
-              int ktest1 = 0;
-              int ktest;
-              for (ktest = 15; ktest < 200; ktest++)
+              int iSaturationPeakCount = 0;
+              int iSaturationBin;
+              for (iSaturationBin = 15; iSaturationBin < 200; iSaturationBin++)
               {
 
-                  if (hueHistogram[ktest] > ktest1)
+                  if (hueHistogram[iSaturationBin] > iSaturationPeakCount)
                   {
-                      ktest1 = (int)hueHistogram[ktest];
-                      dCalcSaturation = ktest;
+                      iSaturationPeakCount = (int)hueHistogram[iSaturationBin];
+                      dCalcSaturation = iSaturationBin;
                   }
               }
               dCalcSaturation = dCalcSaturation/200;
@@ -1242,7 +1242,7 @@ namespace CameraControl.Devices.Example
               whole = (byte*)(ulong)XY;
               for (int y = 0; y < heightInPixels; y += iX)
               {
-                  for (int x = 0; x < widthInBytes; x += iX)
+                  for (int x = 0; x < widthInPixels; x += iX)
                   {
                       int xYMultiplied = y * stride + x * multiplier;
                       iRedPixel = whole[xYMultiplied + iOffsetRed];
@@ -1349,12 +1349,12 @@ namespace CameraControl.Devices.Example
               pMySystemInfo_func.baseGreen = dAverageValue;
               pMySystemInfo_func.baseBlue = dAverageValueBlue;
               whole = (byte*)(ulong)XY;
-              for (int kkk = 0; kkk < 400; kkk++)
+              for (int iCell = 0; iCell < 400; iCell++)
               {
-                  pMySystemInfo_func.iBaseRedArray[kkk] = 0;
-                  pMySystemInfo_func.iBaseGreenArray[kkk] = 0;
-                  pMySystemInfo_func.iBaseBlueArray[kkk] = 0;
-                  pMySystemInfo_func.iBaseArrayCount[kkk] = 0;
+                  pMySystemInfo_func.iBaseRedArray[iCell] = 0;
+                  pMySystemInfo_func.iBaseGreenArray[iCell] = 0;
+                  pMySystemInfo_func.iBaseBlueArray[iCell] = 0;
+                  pMySystemInfo_func.iBaseArrayCount[iCell] = 0;
               }
               double dBaseGreen = pMySystemInfo_func.baseGreen;
               double dBaseRed = pMySystemInfo_func.baseRed;
@@ -1385,7 +1385,7 @@ namespace CameraControl.Devices.Example
 
               for (int y = 0; y < heightInPixels; y++)
               {
-                  for (int x = 0; x < widthInBytes; x++)
+                  for (int x = 0; x < widthInPixels; x++)
                   {
                       int xYMultiplied =   y * stride + x * multiplier;
                       iRedPixel = whole[xYMultiplied + iOffsetRed];
@@ -1426,9 +1426,9 @@ namespace CameraControl.Devices.Example
 
                       // Grid cell: row y*20/height and column x*20/width give an index 0..399 into
                       // the 400-entry arrays.
-                      int iArrayCounter5 = y * 20 / heightInPixels;
-                      int iArrayCounter6 = x * 20 / widthInBytes;
-                      int iArrayCounter7 = iArrayCounter5 * 20 + iArrayCounter6;
+                      int iGridRow = y * 20 / heightInPixels;
+                      int iGridColumn = x * 20 / widthInPixels;
+                      int iGridCell = iGridRow * 20 + iGridColumn;
                       // A pixel counts toward its cell when its hue is within 20 degrees of the
                       // base hue, saturation is over 0.5, green is above 20% of baseGreen and
                       // leads red and blue by more than 20. Pixels with a channel spread under 10
@@ -1437,38 +1437,38 @@ namespace CameraControl.Devices.Example
                       {
                           if ((iGreenPixel > iRedPixel + 20) && (iGreenPixel > iBluePixel + 20))
                           {
-                              pMySystemInfo_func.iBaseRedArray[iArrayCounter7] += iRedPixel;
-                              pMySystemInfo_func.iBaseGreenArray[iArrayCounter7] += iGreenPixel;
-                              pMySystemInfo_func.iBaseBlueArray[iArrayCounter7] += iBluePixel;
-                              ++pMySystemInfo_func.iBaseArrayCount[iArrayCounter7];
+                              pMySystemInfo_func.iBaseRedArray[iGridCell] += iRedPixel;
+                              pMySystemInfo_func.iBaseGreenArray[iGridCell] += iGreenPixel;
+                              pMySystemInfo_func.iBaseBlueArray[iGridCell] += iBluePixel;
+                              ++pMySystemInfo_func.iBaseArrayCount[iGridCell];
                           }
                       }
                   }
               }
-              for (int iArrayCounter7 = 0; iArrayCounter7 < 400; iArrayCounter7++)
+              for (int iGridCell = 0; iGridCell < 400; iGridCell++)
               {
                   // Cells with more than 5 matches get their local average blended toward the
                   // global base by the share of the cell that matched: 800 of 1000 pixels give
                   // 0.8*local + 0.2*global. Other cells take the global base.
-                  if (pMySystemInfo_func.iBaseArrayCount[iArrayCounter7] > 5)
+                  if (pMySystemInfo_func.iBaseArrayCount[iGridCell] > 5)
                   {
-                      pMySystemInfo_func.iBaseGreenArray[iArrayCounter7] = pMySystemInfo_func.iBaseGreenArray[iArrayCounter7] / pMySystemInfo_func.iBaseArrayCount[iArrayCounter7];
-                      pMySystemInfo_func.iBaseBlueArray[iArrayCounter7] = pMySystemInfo_func.iBaseBlueArray[iArrayCounter7] / pMySystemInfo_func.iBaseArrayCount[iArrayCounter7];
-                      pMySystemInfo_func.iBaseRedArray[iArrayCounter7] = pMySystemInfo_func.iBaseRedArray[iArrayCounter7] / pMySystemInfo_func.iBaseArrayCount[iArrayCounter7];
-                      int pixelsInGreenScreen = heightInPixels * widthInBytes / 400;
-                      double iCounter4 = (pMySystemInfo_func.iBaseArrayCount[iArrayCounter7])*1.0 / pixelsInGreenScreen;
-                      pMySystemInfo_func.iBaseGreenArray[iArrayCounter7] =
-                          pMySystemInfo_func.iBaseGreenArray[iArrayCounter7] * iCounter4 + (1 - iCounter4) * dBaseGreen;
-                      pMySystemInfo_func.iBaseBlueArray[iArrayCounter7] =
-                          pMySystemInfo_func.iBaseBlueArray[iArrayCounter7] * iCounter4 + (1 - iCounter4) * dBaseBlue;
-                      pMySystemInfo_func.iBaseRedArray[iArrayCounter7] =
-                          pMySystemInfo_func.iBaseRedArray[iArrayCounter7] * iCounter4 + (1 - iCounter4) * dBaseRed;
+                      pMySystemInfo_func.iBaseGreenArray[iGridCell] = pMySystemInfo_func.iBaseGreenArray[iGridCell] / pMySystemInfo_func.iBaseArrayCount[iGridCell];
+                      pMySystemInfo_func.iBaseBlueArray[iGridCell] = pMySystemInfo_func.iBaseBlueArray[iGridCell] / pMySystemInfo_func.iBaseArrayCount[iGridCell];
+                      pMySystemInfo_func.iBaseRedArray[iGridCell] = pMySystemInfo_func.iBaseRedArray[iGridCell] / pMySystemInfo_func.iBaseArrayCount[iGridCell];
+                      int pixelsInCell = heightInPixels * widthInPixels / 400;
+                      double dCellShare = (pMySystemInfo_func.iBaseArrayCount[iGridCell])*1.0 / pixelsInCell;
+                      pMySystemInfo_func.iBaseGreenArray[iGridCell] =
+                          pMySystemInfo_func.iBaseGreenArray[iGridCell] * dCellShare + (1 - dCellShare) * dBaseGreen;
+                      pMySystemInfo_func.iBaseBlueArray[iGridCell] =
+                          pMySystemInfo_func.iBaseBlueArray[iGridCell] * dCellShare + (1 - dCellShare) * dBaseBlue;
+                      pMySystemInfo_func.iBaseRedArray[iGridCell] =
+                          pMySystemInfo_func.iBaseRedArray[iGridCell] * dCellShare + (1 - dCellShare) * dBaseRed;
                   }
                   else
                   {
-                      pMySystemInfo_func.iBaseRedArray[iArrayCounter7] = dBaseRed;
-                      pMySystemInfo_func.iBaseGreenArray[iArrayCounter7] = dBaseGreen;
-                      pMySystemInfo_func.iBaseBlueArray[iArrayCounter7] = dBaseBlue;
+                      pMySystemInfo_func.iBaseRedArray[iGridCell] = dBaseRed;
+                      pMySystemInfo_func.iBaseGreenArray[iGridCell] = dBaseGreen;
+                      pMySystemInfo_func.iBaseBlueArray[iGridCell] = dBaseBlue;
                   }
 
               }

@@ -666,14 +666,14 @@ namespace NikonControl.Devices.Others
                 }
                 else
                 {
-                    var nAudoSource = new NAudioSource();
-                    foreach (var recordingSource in nAudoSource.RecordingSources)
+                    var nAudioSource = new NAudioSource();
+                    foreach (var recordingSource in nAudioSource.RecordingSources)
                         recordingSource.Active = false;
-                    var selectedInput = nAudoSource.RecordingSources.Where(a => a.Id == AppSettings.Instance.SelectedWebcamAudioInputId).FirstOrDefault();
+                    var selectedInput = nAudioSource.RecordingSources.Where(a => a.Id == AppSettings.Instance.SelectedWebcamAudioInputId).FirstOrDefault();
                     if (selectedInput != null)
                     {
                         selectedInput.Active = true;
-                        _audioProvider = nAudoSource.GetMixedAudioProvider();
+                        _audioProvider = nAudioSource.GetMixedAudioProvider();
                     }
                     else
                     {
@@ -681,7 +681,7 @@ namespace NikonControl.Devices.Others
                     }
                 }
             }
-            (int hour, int sec) settingTargetAndViews = (100, 50);
+            (int target, int views) settingTargetAndViews = (100, 50);
 
             string recordingExtension = ".mp4";
             // The name carries milliseconds so consecutive recordings get distinct files. It is
@@ -698,7 +698,7 @@ namespace NikonControl.Devices.Others
             else
             {
 
-                _videoEncoder = new FFMpegWriter(_tempVideoFileFullPath, SelectedMode.VideoInfoHeader.BmiHeader.Width, SelectedMode.VideoInfoHeader.BmiHeader.Height, SelectedMode.FramesPerSecond, settingTargetAndViews.hour, settingTargetAndViews.sec, _audioProvider, 44100, 2, "");
+                _videoEncoder = new FFMpegWriter(_tempVideoFileFullPath, SelectedMode.VideoInfoHeader.BmiHeader.Width, SelectedMode.VideoInfoHeader.BmiHeader.Height, SelectedMode.FramesPerSecond, settingTargetAndViews.target, settingTargetAndViews.views, _audioProvider, 44100, 2, "");
 
                 // Audio is pushed straight into the encoder from the provider's callback, and only
                 // when the encoder accepts audio.
