@@ -38,7 +38,7 @@ namespace CameraControl.Tests
         private static NameValueCollection Settings(params string[] replaced)
         {
             var settings = new NameValueCollection();
-            foreach (var add in XDocument.Load(Path.Combine(Root, "001_CameraControlDevicesExample", "App.config")).Descendants("add"))
+            foreach (var add in XDocument.Load(Path.Combine(Root, "CameraControlDevicesExample", "App.config")).Descendants("add"))
                 settings[(string)add.Attribute("key")] = (string)add.Attribute("value");
             for (int i = 0; i < replaced.Length; i += 2)
                 settings[replaced[i]] = replaced[i + 1];
@@ -97,7 +97,7 @@ namespace CameraControl.Tests
         public void ShippedSettingsRunTheCountdownAndPrintOk()
         {
             string configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
-            var start = new ProcessStartInfo("mono", Path.Combine(Root, "001_CameraControlDevicesExample", "bin", configuration, "net48", "CameraControlDevicesExample.exe"))
+            var start = new ProcessStartInfo("mono", Path.Combine(Root, "CameraControlDevicesExample", "bin", configuration, "net48", "CameraControlDevicesExample.exe"))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
